@@ -15,6 +15,8 @@ internal static class ApplicationConfiguration
         // Must precede creation of any window handle.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+#if NET
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
     }
 }

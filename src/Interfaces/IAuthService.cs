@@ -10,7 +10,7 @@ public interface IAuthService
     /// <summary>
     /// LicenseKey ile backend'e bağlanır, StoreId ve Token alır.
     /// </summary>
-    Task<AuthResponse?> VerifyLicenseAsync(string licenseKey, CancellationToken ct = default);
+    Task<AuthResponse> VerifyLicenseAsync(string licenseKey, CancellationToken ct = default);
 
     /// <summary>Kayıtlı Token'ı döndürür</summary>
     string? GetCurrentToken();

@@ -335,7 +335,7 @@ public sealed class EscPosFormatter : IEscPosFormatter
         // every line is trimmed, with blank lines dropped.
         if (string.IsNullOrWhiteSpace(text)) return [];
         return text
-            .Replace("\r\n", "\n", StringComparison.Ordinal)
+            .Replace("\r\n", "\n")
             .Split('\n')
             .Select(x => x.Trim())
             .Where(x => !string.IsNullOrWhiteSpace(x))

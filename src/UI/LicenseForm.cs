@@ -57,7 +57,9 @@ public sealed class LicenseForm : Form
             Location = new Point(30, 85),
             Size = new Size(420, 30),
             Font = new Font("Consolas", 12),
+#if NET
             PlaceholderText = "XXXX-XXXX-XXXX-XXXX",
+#endif
             Text = existingKey ?? string.Empty
         };
 

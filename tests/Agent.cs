@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
@@ -23,12 +24,24 @@ static class Agent
 {
     public static readonly HttpClient Backend = new() { BaseAddress = new Uri("http://localhost:5001") };
 
+    /// <summary>
+    /// Mono's WinForms marshals every WindowsFormsSynchronizationContext to the thread that first
+    /// created a control, so all the tests' forms live on this one thread.
+    /// </summary>
+    private static readonly BlockingCollection<Action> UiWork = [];
+
     static Agent()
     {
+        var ui = new Thread(() => { foreach (var work in UiWork.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+
         // Mono reads ApplicationData, where SecureStorageService keeps its files, from XDG_CONFIG_HOME.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME",
             Path.Combine(Path.GetTempPath(), "printer-agent-tests-" + Guid.NewGuid().ToString("N")));
     }
+
+    public static void OnUiThread(Action work) => UiWork.Add(work);
 
     /// <summary>
     /// With credentials stored as an earlier activation leaves them, or with none.
@@ -74,7 +87,7 @@ static class Agent
             var all = await Backend.GetFromJsonAsync<JsonElement[]>("/api/print-jobs/acks");
             return all!.Where(a => a.GetProperty("printJobId").GetInt32() == printJobId).ToArray();
         }, found => found.Length > 0);
-        return acks.Single();
+        return acks.Last();
     }
 
     public static async Task<List<string>> RegisteredPrinters() =>

@@ -96,10 +96,14 @@ public sealed class SignalRService : ISignalRService, IAsyncDisposable
 
         if (_hubConnection is not null)
         {
+            // The field is cleared before stopping, so the Closed handler sees a connection that
+            // was stopped on purpose and does not reconnect.
+            var connection = _hubConnection;
+            _hubConnection = null;
             try
             {
-                await _hubConnection.StopAsync(ct);
-                await _hubConnection.DisposeAsync();
+                await connection.StopAsync(ct);
+                await connection.DisposeAsync();
                 _logger.LogInformation("SignalR bağlantısı kapatıldı.");
             }
             catch (Exception ex)
@@ -108,8 +112,7 @@ public sealed class SignalRService : ISignalRService, IAsyncDisposable
             }
             finally
             {
-                // The field is cleared and listeners notified even when stop or dispose throws.
-                _hubConnection = null;
+                // Listeners are notified even when stop or dispose throws.
                 OnConnectionStateChanged(false);
             }
         }
@@ -360,6 +363,7 @@ public sealed class SignalRService : ISignalRService, IAsyncDisposable
     private void RegisterEventHandlers()
     {
         if (_hubConnection is null) return;
+        var connection = _hubConnection;
 
         _hubConnection.On<PrintJobDto>("ReceivePrintJob", printJob =>
         {
@@ -385,6 +389,10 @@ public sealed class SignalRService : ISignalRService, IAsyncDisposable
         // Bağlantı kapandığında otomatik reconnect — eski objeyi dispose edip sıfırdan bağla
         _hubConnection.Closed += async (error) =>
         {
+            // Only the current connection reconnects; one stopped by DisconnectAsync or replaced
+            // by ConnectAsync is no longer current.
+            if (connection != _hubConnection) return;
+
             _logger.LogWarning(error, "SignalR bağlantısı kapandı. Eski nesne dispose edilip sıfırdan bağlanılacak.");
             OnConnectionStateChanged(false);
 

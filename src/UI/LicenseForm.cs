@@ -150,8 +150,10 @@ public sealed class LicenseForm : Form
                 DialogResult = DialogResult.OK;
                 Close();
             }
-            else
+            else if (_lblStatus.Text == "Lisans doğrulanıyor...")
             {
+                // The handler's reason (set through SetStatus) stays; the generic text is shown
+                // only where no handler gave one.
                 SetStatus("Lisans doğrulanamadı. Lütfen kontrol edin.", Color.OrangeRed);
             }
         }

@@ -187,11 +187,11 @@ public sealed class TrayApplicationContext : ApplicationContext
             // up duplicates.
             _printersSubmenu.DropDownItems.Clear();
 
-            // The submenu stays disabled when there are no printers, but once enabled it is never
-            // disabled again, even if a later scan finds none.
+            // The submenu is disabled whenever a scan finds no printers.
             if (printers.Count == 0)
             {
                 _printersSubmenu.Text = "Yazıcılar (bulunamadı)";
+                _printersSubmenu.Enabled = false;
             }
             else
             {

@@ -40,16 +40,21 @@ public sealed class PrinterServiceTests
     }
 
     [Fact]
-    public void JobForUnknownPrinter_FailsNamingTheInstalledOnes()
+    public async Task JobsForUnknownPrinter_FailNamingTheInstalledOnes_EvenAtOnce()
     {
         using var host = Agent.CreateHost();
+        var printerService = host.Services.GetRequiredService<IPrinterService>();
 
-        var result = host.Services.GetRequiredService<IPrinterService>().PrintJob(Agent.Job(103, "Yok"));
+        // Jobs arrive on threads of their own, so several can look up the printers at once.
+        var results = await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => Task.Run(() => printerService.PrintJob(Agent.Job(103, "Yok")))));
 
-        Assert.False(result.Success);
-        Assert.StartsWith("Yazıcı bulunamadı: 'Yok'. Mevcut yazıcılar: ", result.ErrorMessage);
-        Assert.Contains("Mutfak", result.ErrorMessage);
-        Assert.Contains("PDF", result.ErrorMessage);
+        Assert.All(results, result =>
+        {
+            Assert.False(result.Success);
+            Assert.StartsWith("Yazıcı bulunamadı: 'Yok'. Mevcut yazıcılar: ", result.ErrorMessage);
+            Assert.Contains("Mutfak", result.ErrorMessage);
+            Assert.Contains("PDF", result.ErrorMessage);
+        });
     }
 
     [Theory]

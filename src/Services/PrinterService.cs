@@ -19,6 +19,12 @@ public sealed class PrinterService : IPrinterService
     private readonly ILogger<PrinterService> _logger;
     private readonly IEscPosFormatter _formatter;
 
+    /// <summary>
+    /// Mono refills one static table on every read of PrinterSettings.InstalledPrinters, so jobs
+    /// handled at once must not read it at the same time.
+    /// </summary>
+    private static readonly object InstalledPrintersLock = new();
+
     public PrinterService(ILogger<PrinterService> logger, IEscPosFormatter formatter)
     {
         _logger = logger;
@@ -35,8 +41,9 @@ public sealed class PrinterService : IPrinterService
         var printers = new List<string>();
         try
         {
-            foreach (string printer in PrinterSettings.InstalledPrinters)
-                printers.Add(printer);
+            lock (InstalledPrintersLock)
+                foreach (string printer in PrinterSettings.InstalledPrinters)
+                    printers.Add(printer);
 
             _logger.LogInformation(
                 "{Count} adet yazıcı bulundu: {Printers}",
@@ -204,8 +211,9 @@ public sealed class PrinterService : IPrinterService
     private static List<string> GetInstalledPrintersRaw()
     {
         var list = new List<string>();
-        foreach (string printer in PrinterSettings.InstalledPrinters)
-            list.Add(printer);
+        lock (InstalledPrintersLock)
+            foreach (string printer in PrinterSettings.InstalledPrinters)
+                list.Add(printer);
         return list;
     }
 

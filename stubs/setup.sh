@@ -9,7 +9,7 @@ cd "$(dirname "$0")"
 packages=(mono-complete xvfb libgdiplus cups libcups2-dev gcc)
 if ! dpkg -s "${packages[@]}" >/dev/null 2>&1; then
     apt-get update
-    DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends "${packages[@]}"
+    DEBIAN_FRONTEND=noninteractive apt-get install -y "${packages[@]}"
 fi
 
 mkdir -p bin

@@ -41,9 +41,7 @@ public sealed class PrinterService : IPrinterService
         var printers = new List<string>();
         try
         {
-            lock (InstalledPrintersLock)
-                foreach (string printer in PrinterSettings.InstalledPrinters)
-                    printers.Add(printer);
+            printers.AddRange(GetInstalledPrintersRaw());
 
             _logger.LogInformation(
                 "{Count} adet yazıcı bulundu: {Printers}",

@@ -94,13 +94,13 @@ static class Agent
         (await Backend.GetFromJsonAsync<List<string>>("/api/printers"))!;
 
     /// <summary>
-    /// Asks again until the answer passes, for 30 seconds at most; returns the last answer.
+    /// Asks again until the answer passes, for 30 seconds (or the given limit) at most; returns the last answer.
     /// </summary>
-    public static async Task<T> Until<T>(Func<Task<T>> probe, Func<T, bool> done)
+    public static async Task<T> Until<T>(Func<Task<T>> probe, Func<T, bool> done, TimeSpan? limit = null)
     {
         var watch = Stopwatch.StartNew();
         var value = await probe();
-        while (!done(value) && watch.Elapsed < TimeSpan.FromSeconds(30))
+        while (!done(value) && watch.Elapsed < (limit ?? TimeSpan.FromSeconds(30)))
         {
             await Task.Delay(200);
             value = await probe();

@@ -2,7 +2,9 @@ using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Options;
 using SoltaTo.Interfaces;
+using SoltaTo.Models;
 using SoltaTo.UI;
 
 namespace SoltaTo.Tests;
@@ -25,12 +27,14 @@ public sealed class TrayTests
         public IHost Host { get; private set; } = null!;
         public List<bool> States { get; } = [];
 
-        public RunningTray()
+        public RunningTray(int? printerScanIntervalMinutes = null)
         {
             var ready = new ManualResetEventSlim();
             Agent.OnUiThread(() =>
             {
                 Host = Agent.CreateHost(withCredentials: true);
+                if (printerScanIntervalMinutes is int minutes)
+                    Host.Services.GetRequiredService<IOptions<AppSettings>>().Value.PrinterScanIntervalMinutes = minutes;
                 Host.Services.GetRequiredService<ISignalRService>().ConnectionStateChanged +=
                     (_, connected) => { lock (States) States.Add(connected); };
                 var tray = Host.Services.GetRequiredService<TrayApplicationContext>();
@@ -143,6 +147,25 @@ public sealed class TrayTests
         Assert.Subset(new HashSet<string>(await Agent.Until(Agent.RegisteredPrinters, printers => printers.Count >= 3)),
             new HashSet<string>(queues.Keys));
         Assert.True(tray.Ui(() => tray.Item("Yazıcılar (").Enabled));
+    }
+
+    [Fact]
+    public async Task PrinterListIsSyncedOnTheScanInterval()
+    {
+        using var tray = new RunningTray(printerScanIntervalMinutes: 1);
+        await tray.WaitForText("Bağlantı:", "Bağlantı: Bağlı");
+        await Task.Delay(3000);
+        try
+        {
+            Agent.Run("lpadmin", "-p Kasa -E -v socket://127.0.0.1:9102");
+
+            Assert.Contains("Kasa", await Agent.Until(Agent.RegisteredPrinters, printers => printers.Contains("Kasa"), TimeSpan.FromSeconds(90)));
+            Assert.Contains("Kasa", tray.Ui(() => tray.Item("Yazıcılar (").DropDownItems.Cast<ToolStripItem>().Select(i => i.Text).ToList()));
+        }
+        finally
+        {
+            Agent.Run("lpadmin", "-x Kasa");
+        }
     }
 
     [Fact]

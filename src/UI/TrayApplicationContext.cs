@@ -30,6 +30,9 @@ public sealed class TrayApplicationContext : ApplicationContext
     private readonly ToolStripMenuItem _updateLicenseItem;
     private readonly ToolStripMenuItem _exitItem;
 
+    // Yazıcı listesini PrinterScanIntervalMinutes aralığıyla sunucuyla senkronize eder (UI thread'de tetiklenir)
+    private readonly System.Windows.Forms.Timer _printerScanTimer;
+
     private bool _isConnected;
 
     public TrayApplicationContext(
@@ -89,6 +92,10 @@ public sealed class TrayApplicationContext : ApplicationContext
         };
 
         _trayIcon.DoubleClick += (_, _) => ShowConnectionInfo();
+
+        _printerScanTimer = new System.Windows.Forms.Timer { Interval = _settings.PrinterScanIntervalMinutes * 60_000 };
+        _printerScanTimer.Tick += OnPrinterScanTimerTick;
+        _printerScanTimer.Start();
 
         // SignalR durum değişikliği
         _signalRService.ConnectionStateChanged += OnConnectionStateChanged;
@@ -330,6 +337,21 @@ public sealed class TrayApplicationContext : ApplicationContext
         }
     }
 
+    private async void OnPrinterScanTimerTick(object? sender, EventArgs e)
+    {
+        // Periyodik senkronizasyon: balon gösterilmez, hata loglanır ve sonraki tetiklemede tekrar denenir.
+        try
+        {
+            RefreshMenuInfo();
+            if (_signalRService.IsConnected)
+                await _signalRService.RegisterPrintersAsync().ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Periyodik yazıcı senkronizasyonu hatası.");
+        }
+    }
+
     private async void OnUpdateLicense(object? sender, EventArgs e)
     {
         try
@@ -380,6 +402,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         // Hiding the icon before disposing removes it from the notification area at once.
         _trayIcon.Visible = false;
         _trayIcon.Dispose();
+        _printerScanTimer.Dispose();
         Application.Exit();
     }
 
@@ -457,6 +480,7 @@ public sealed class TrayApplicationContext : ApplicationContext
             // Unsubscribed so that a late state change does not reach a disposed tray icon.
             _signalRService.ConnectionStateChanged -= OnConnectionStateChanged;
             _trayIcon.Dispose();
+            _printerScanTimer.Dispose();
         }
         base.Dispose(disposing);
     }

@@ -1,3 +1,5 @@
+using System.Net.Http.Json;
+using System.Text.Json;
 using System.Windows.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using SoltaTo.Interfaces;
@@ -78,6 +80,30 @@ public sealed class LicenceAndHubTests
         // A disconnect asked for is not taken for a dropped connection.
         await Task.Delay(3000);
         Assert.False(signalR.IsConnected);
+    }
+
+    [Fact]
+    public async Task Connect_CalledTwiceAtOnce_EndsWithOneJoinedConnection()
+    {
+        using var host = Agent.CreateHost(withCredentials: true);
+        var signalR = host.Services.GetRequiredService<ISignalRService>();
+        try
+        {
+            // As when a dropped connection reconnects while "Lisans Güncelle" connects again.
+            var both = Task.WhenAll(Task.Run(() => signalR.ConnectAsync()), Task.Run(() => signalR.ConnectAsync()));
+            Assert.True(await Task.WhenAny(both, Task.Delay(30000)) == both, "ConnectAsync bitmedi");
+            Assert.True(signalR.IsConnected);
+
+            await Agent.ReceiveOnMutfak(() => Agent.PostJob(Agent.Job(211, "Mutfak")));
+            await Agent.Ack(211);
+            await Task.Delay(2000);
+            var acks = await Agent.Backend.GetFromJsonAsync<JsonElement[]>("/api/print-jobs/acks");
+            Assert.Single(acks!, a => a.GetProperty("printJobId").GetInt32() == 211);
+        }
+        finally
+        {
+            await signalR.DisconnectAsync();
+        }
     }
 
     [Fact]

@@ -161,11 +161,11 @@ public sealed class PrinterService : IPrinterService
 
             Directory.CreateDirectory(docsPath);
 
-            // Names have second resolution, so the same job id saved twice within one second
-            // writes to the same file.
+            // Names have second resolution, so a random suffix keeps two saves within one second
+            // (with the same job id, or none) from writing to the same file.
             var timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
             var prefix = printJobId.HasValue ? $"PrintJob_{printJobId.Value}" : "Print";
-            var fileName = $"{prefix}_{timestamp}.prn";
+            var fileName = $"{prefix}_{timestamp}_{Guid.NewGuid():N}.prn";
             var filePath = Path.Combine(docsPath, fileName);
 
             File.WriteAllBytes(filePath, rawData);
@@ -189,7 +189,8 @@ public sealed class PrinterService : IPrinterService
     private PrintResult SendToPhysicalPrinter(string printerName, byte[] rawData)
     {
         // The Win32 code read below comes from the most recent winspool call made with
-        // SetLastError.
+        // SetLastError; the end and close calls are declared without it, so it is the failing
+        // call's code.
         if (!RawPrinterHelper.SendBytesToPrinter(printerName, rawData))
         {
             var winErr = Marshal.GetLastWin32Error();
@@ -235,19 +236,19 @@ public sealed class PrinterService : IPrinterService
         [DllImport("winspool.drv", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern bool OpenPrinter(string szPrinter, out nint hPrinter, nint pd);
 
-        [DllImport("winspool.drv", SetLastError = true)]
+        [DllImport("winspool.drv")]
         private static extern bool ClosePrinter(nint hPrinter);
 
         [DllImport("winspool.drv", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern bool StartDocPrinter(nint hPrinter, int level, ref DOCINFOW di);
 
-        [DllImport("winspool.drv", SetLastError = true)]
+        [DllImport("winspool.drv")]
         private static extern bool EndDocPrinter(nint hPrinter);
 
         [DllImport("winspool.drv", SetLastError = true)]
         private static extern bool StartPagePrinter(nint hPrinter);
 
-        [DllImport("winspool.drv", SetLastError = true)]
+        [DllImport("winspool.drv")]
         private static extern bool EndPagePrinter(nint hPrinter);
 
         [DllImport("winspool.drv", SetLastError = true)]

@@ -15,6 +15,7 @@ public sealed class SignalRService : ISignalRService, IAsyncDisposable
 
     private HubConnection? _hubConnection;
     private CancellationTokenSource? _reconnectCts;
+    private readonly SemaphoreSlim _connectLock = new(1, 1);
     private bool _disposed;
 
     private static readonly TimeSpan[] RetryDelays =
@@ -46,44 +47,54 @@ public sealed class SignalRService : ISignalRService, IAsyncDisposable
 
     public async Task ConnectAsync(CancellationToken ct = default)
     {
-        // Eski bağlantı varsa tamamen kapat
-        if (_hubConnection is not null)
+        // Connects run one at a time, so a second call first stops the connection the first one
+        // built and no connection or retry loop is left behind.
+        await _connectLock.WaitAsync(ct);
+        try
         {
-            // An existing connection is fully stopped and disposed first, so only one
-            // HubConnection and one retry loop exist at a time.
-            await DisconnectAsync(ct);
-        }
-
-        var token = _authService.GetCurrentToken();
-        // Without a token no connection is attempted and no retry is scheduled.
-        if (string.IsNullOrWhiteSpace(token))
-        {
-            _logger.LogWarning("JWT token bulunamadı. Bağlantı kurulamıyor.");
-            return;
-        }
-
-        _hubConnection = new HubConnectionBuilder()
-            .WithUrl(_settings.HubUrl, options =>
+            // Eski bağlantı varsa tamamen kapat
+            if (_hubConnection is not null)
             {
-                // The token is fetched on every (re)negotiation rather than captured once, so a
-                // token refreshed by the auth service is picked up without rebuilding the
-                // connection.
-                options.AccessTokenProvider = () => Task.FromResult(_authService.GetCurrentToken());
-            })
-            .ConfigureLogging(logging => logging.SetMinimumLevel(LogLevel.Information))
-            .Build();
+                // An existing connection is fully stopped and disposed first, so only one
+                // HubConnection and one retry loop exist at a time.
+                await DisconnectAsync(ct);
+            }
 
-        // Heartbeat ve idle timeout ayarları
-        _hubConnection.KeepAliveInterval = TimeSpan.FromSeconds(15);
-        // ServerTimeout must exceed the server's keep-alive interval; at 30 s the client tolerates
-        // one missed server ping before raising Closed.
-        _hubConnection.ServerTimeout = TimeSpan.FromSeconds(30);
+            var token = _authService.GetCurrentToken();
+            // Without a token no connection is attempted and no retry is scheduled.
+            if (string.IsNullOrWhiteSpace(token))
+            {
+                _logger.LogWarning("JWT token bulunamadı. Bağlantı kurulamıyor.");
+                return;
+            }
 
-        // Event handler'ları yapılandır
-        RegisterEventHandlers();
+            _hubConnection = new HubConnectionBuilder()
+                .WithUrl(_settings.HubUrl, options =>
+                {
+                    // The token is fetched on every (re)negotiation rather than captured once, so a
+                    // token refreshed by the auth service is picked up without rebuilding the
+                    // connection.
+                    options.AccessTokenProvider = () => Task.FromResult(_authService.GetCurrentToken());
+                })
+                .ConfigureLogging(logging => logging.SetMinimumLevel(LogLevel.Information))
+                .Build();
 
-        // Bağlantıyı başlat (retry loop ile)
-        await StartConnectionWithRetryAsync(ct);
+            // Heartbeat ve idle timeout ayarları
+            _hubConnection.KeepAliveInterval = TimeSpan.FromSeconds(15);
+            // ServerTimeout must exceed the server's keep-alive interval; at 30 s the client tolerates
+            // one missed server ping before raising Closed.
+            _hubConnection.ServerTimeout = TimeSpan.FromSeconds(30);
+
+            // Event handler'ları yapılandır
+            RegisterEventHandlers();
+
+            // Bağlantıyı başlat (retry loop ile)
+            await StartConnectionWithRetryAsync(ct);
+        }
+        finally
+        {
+            _connectLock.Release();
+        }
     }
 
     public async Task DisconnectAsync(CancellationToken ct = default)
@@ -184,8 +195,8 @@ public sealed class SignalRService : ISignalRService, IAsyncDisposable
                 _logger.LogWarning("Hub bağlı ama grup katılımı başarısız. 5 sn sonra otomatik tekrar denenecek...");
                 // Fire-and-forget retry of the whole join after 5 seconds, scheduled only while
                 // the hub is still connected. Each failed attempt schedules another, so retries
-                // continue every 5 seconds until one succeeds or the hub drops.
-                _ = Task.Delay(5000, ct).ContinueWith(_ => JoinPrinterGroupAsync(ct));
+                // continue every 5 seconds until one succeeds, the hub drops or ct is cancelled.
+                _ = Task.Delay(5000, ct).ContinueWith(_ => JoinPrinterGroupAsync(ct), TaskContinuationOptions.OnlyOnRanToCompletion);
             }
         }
     }
@@ -390,23 +401,20 @@ public sealed class SignalRService : ISignalRService, IAsyncDisposable
         _hubConnection.Closed += async (error) =>
         {
             // Only the current connection reconnects; one stopped by DisconnectAsync or replaced
-            // by ConnectAsync is no longer current.
-            if (connection != _hubConnection) return;
+            // by ConnectAsync is no longer current. It is cleared in the same step, so a
+            // connection built meanwhile by another ConnectAsync is never disposed or cleared here.
+            if (Interlocked.CompareExchange(ref _hubConnection, null, connection) != connection) return;
 
             _logger.LogWarning(error, "SignalR bağlantısı kapandı. Eski nesne dispose edilip sıfırdan bağlanılacak.");
             OnConnectionStateChanged(false);
 
-            if (_hubConnection is not null)
+            try
             {
-                try
-                {
-                    await _hubConnection.DisposeAsync();
-                }
-                catch (Exception ex)
-                {
-                    _logger.LogWarning(ex, "Eski HubConnection dispose edilirken hata.");
-                }
-                _hubConnection = null;
+                await connection.DisposeAsync();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Eski HubConnection dispose edilirken hata.");
             }
 
             await ReconnectWithBackoffAsync();

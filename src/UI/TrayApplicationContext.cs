@@ -297,8 +297,10 @@ public sealed class TrayApplicationContext : ApplicationContext
     private void UpdateConnectionStatus(string statusText, Color color)
     {
         _connectionStatusItem.Text = $"Bağlantı: {statusText}";
-        // A new bitmap is created on each status change; the previous image is not disposed here.
+        // A new bitmap is created on each status change; the previous one is disposed after it.
+        var previous = _connectionStatusItem.Image;
         _connectionStatusItem.Image = CreateStatusIcon(color);
+        previous?.Dispose();
     }
 
     private async void OnRescanPrinters(object? sender, EventArgs e)

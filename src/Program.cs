@@ -207,7 +207,7 @@ static class Program
             .ConfigureServices((context, services) =>
             {
                 // Settings
-                services.Configure<AppSettings>(context.Configuration.GetSection("AppSettings"));
+                services.Configure<AppSettings>(context.Configuration.GetSection(AppSettings.SectionName));
 
                 // HttpClient
                 services.AddHttpClient("TelmerenApi", (sp, client) =>
@@ -215,7 +215,7 @@ static class Program
                     // Reread on each client configuration; with no AppSettings section the
                     // defaults are used, and an empty or relative ApiBaseUrl makes the Uri
                     // constructor throw.
-                    var api = context.Configuration.GetSection("AppSettings").Get<AppSettings>() 
+                    var api = context.Configuration.GetSection(AppSettings.SectionName).Get<AppSettings>() 
                               ?? new AppSettings();
                     client.BaseAddress = new Uri(api.ApiBaseUrl);
                     client.DefaultRequestHeaders.Add("User-Agent", "SoltaTo/1.0");

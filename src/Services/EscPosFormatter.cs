@@ -442,7 +442,6 @@ public sealed class EscPosFormatter : IEscPosFormatter
 
         // The match ignores case and only one prefix is removed: "not: az tuzlu" becomes "az
         // tuzlu", and "Not:" alone becomes an empty string.
-        var stripped = trimmed["Not:".Length..].TrimStart();
-        return stripped;
+        return trimmed["Not:".Length..].TrimStart();
     }
 }
